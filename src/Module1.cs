@@ -9,7 +9,6 @@ using System.Resources;
 using System.Windows.Forms;
 using System.Reflection;
 using System.Xml.Serialization;
-using Vixen;
 
 using System.Runtime.CompilerServices;
 
@@ -41,7 +40,7 @@ internal unsafe partial class Module1
     internal static b.Progress initializedPerAppDomain;
 
     [FixedAddressValueType]
-    internal static delegate*<void>* __onexitend_app_domain;
+    internal static void* __onexitend_app_domain;
 
     [FixedAddressValueType]
     internal static void* lockHandle;
@@ -53,7 +52,7 @@ internal unsafe partial class Module1
     internal static uint __exit_list_size_app_domain;
 
     [FixedAddressValueType]
-    internal static delegate*<void>* __onexitbegin_app_domain;
+    internal static void* __onexitbegin_app_domain;
 
     [DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
     [SuppressUnmanagedCodeSecurity]
@@ -67,308 +66,314 @@ internal unsafe partial class Module1
     [SecurityCritical]
     public static extern void* EncodePointer(void* _Ptr);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _invalid_parameter_noinfo_noreturn();
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __CxxQueryExceptionSize();
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __CxxDetectRethrow(void* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __CxxUnregisterExceptionObject(void* p0, int p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
+    [DllImport("msvcrt", EntryPoint = "free")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void delete(void* p0, uint p1);
 
+    [DllImport("msvcrt", EntryPoint = "free")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void delete(void* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __std_exception_copy(__std_exception_data* p0, __std_exception_data* p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void ThrowLengthError(sbyte* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void ThrowOutOfRange(sbyte* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void ThrowBadArrayNewLength();
 
+    [DllImport("msvcrt", EntryPoint = "malloc")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* @new(uint p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __CxxRegisterExceptionObject(void* p0, void* p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* memmove(void* p0, void* p1, uint p2);
 
+    [DllImport("msvcrt", EntryPoint = "free")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void DeleteArray(void* p0, uint p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __std_exception_destroy(__std_exception_data* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static extern bool IsStreamFailed(std.ios_base* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int GetStreamState(std.ios_base* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern long Precision(std.ios_base* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern long Precision(std.ios_base* p0, long p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void DestroyStreamSentry(std.ai* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern std.ai* ConstructStreamSentry(std.ai* p0, std.ak* p1, int p2);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern std.aj* Write(std.aj* p0, int p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void InitStreamBuffer(std.ak* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern sbyte* GetBufferNext(std.ak* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void SetPutArea(std.ak* p0, sbyte* p1, sbyte* p2, sbyte* p3);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void SetPutArea(std.ak* p0, sbyte* p1, sbyte* p2);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void BumpPutPointer(std.ak* p0, int p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern sbyte* GetPutEnd(std.ak* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void SetGetArea(std.ak* p0, sbyte* p1, sbyte* p2, sbyte* p3);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void BumpGetPointer(std.ak* p0, int p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern sbyte* GetGetEnd(std.ak* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern sbyte* GetPutPointer(std.ak* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern sbyte* GetPutBase(std.ak* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern sbyte* GetGetPointer(std.ak* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern sbyte* GetGetBegin(std.ak* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void LockStreamBuffer(std.ak* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern std.ak* GetStreamBufferSelf(std.ak* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern std.al* ConstructIosBase(std.al* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void DestroyIosBase(std.al* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern sbyte GetFill(std.al* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern std.ak* GetStreamBuffer(std.al* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void SetStreamState(std.al* p0, int p1, [MarshalAs(UnmanagedType.U1)] bool p2);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern std.aj* FlushStream(std.aj* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void FinishStreamOutput(std.aj* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern std.aj* GetTiedStream(std.al* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int PutBufferChar(std.ak* p0, sbyte p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern std.aj* PutChar(std.aj* p0, sbyte p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern long PutBufferChars(std.ak* p0, sbyte* p1, long p2);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* malloc(uint p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void free(void* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static extern bool IsUncaughtException();
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern std.aj* Write(std.aj* p0, uint p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern sbyte Widen(std.al* p0, sbyte p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int lrintf(float p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern short _Exp(double* p0, double p1, short p2);
 
+    [DllImport("msvcrt", EntryPoint = "malloc")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* NewArray(uint p0);
 
+    [DllImport("msvcrt", EntryPoint = "free")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void DeleteArray(void* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* realloc(void* p0, uint p1);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern double round(double p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int WideCharToMultiByte(uint p0, uint p1, char* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
@@ -377,17 +382,17 @@ internal unsafe partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* _getFiberPtrId();
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _cexit();
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void Sleep(uint p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void abort();
@@ -396,12 +401,12 @@ internal unsafe partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __security_init_cookie();
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
-    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [DllImport("msvcp140", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void terminate();
