@@ -391,12 +391,12 @@ internal unsafe partial class Module1
         for (int size = 2; size <= n; size <<= 1)
         {
             double step = sign * 6.2831853071795862 / size;
-            for (int start = 0; start < n; start += size)
+            for (int k = 0; k < size >> 1; k++)
             {
-                for (int k = 0; k < size >> 1; k++)
+                double wr = Math.Cos(step * k);
+                double wi = Math.Sin(step * k);
+                for (int start = 0; start < n; start += size)
                 {
-                    double wr = Math.Cos(step * k);
-                    double wi = Math.Sin(step * k);
                     int even = start + k;
                     int odd = even + (size >> 1);
                     double tr = wr * realOut[odd] - wi * imagOut[odd];
