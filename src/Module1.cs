@@ -725,10 +725,10 @@ internal unsafe partial class Module1
 
     internal static _VampPlugin.Vamp.RealTime* RealTimeFromSeconds(_VampPlugin.Vamp.RealTime* d, double sec)
     {
-        // Seconds truncate toward zero, and the fraction becomes nanoseconds with +0.5 rounding.
-        // Example: 2.5 gives (2, 500000000).
+        // Seconds truncate toward zero, and the fraction becomes nanoseconds rounded to the nearest
+        // (+0.5, then floor). Examples: 2.5 gives (2, 500000000), −0.25 gives (0, −250000000).
         int num = (int)sec;
-        RealTimeConstruct(d, num, (int)((sec - num) * 1000000000.0 + 0.5));
+        RealTimeConstruct(d, num, (int)Math.Floor((sec - num) * 1000000000.0 + 0.5));
         return d;
     }
 
@@ -745,9 +745,10 @@ internal unsafe partial class Module1
     {
         int num = *(int*)d;
         // Dividing the seconds and carrying the remainder into nanoseconds keeps precision.
-        // Example: 7 s / 2 gives 3 s and (1e9 + 0) / 2 + 0.5 → 500000000 ns, i.e. 3.5 s. d2 must
-        // not be zero, since the integer division throws.
-        RealTimeConstruct(r, num / d2, (int)((num % d2 * 1000000000.0 + *(int*)((nint)d + 4)) / d2 + 0.5));
+        // The nanoseconds round to the nearest (+0.5, then floor). Example: 7 s / 2 gives 3 s and
+        // (1e9 + 0) / 2 → 500000000 ns, i.e. 3.5 s, and −7 s / 2 gives −3.5 s. d2 must not be
+        // zero, since the integer division throws.
+        RealTimeConstruct(r, num / d2, (int)Math.Floor((num % d2 * 1000000000.0 + *(int*)((nint)d + 4)) / d2 + 0.5));
         return r;
     }
 
@@ -1555,7 +1556,7 @@ internal unsafe partial class Module1
                     if (0u < i)
                     {
                         double num10 = i;
-                        double num11 = -1.0 / (i * i);
+                        double num11 = -1.0 / ((double)i * i);
                         do
                         {
                             double num12 = (num2 << 1) - num10;
@@ -2123,8 +2124,7 @@ internal unsafe partial class Module1
 
     /// <summary>
     /// Returns x when it is already a power of two above 1, otherwise the next higher one: 5 gives
-    /// 8, 1 gives 2, 0 gives 1. x must not be negative, since shifting a negative value right never
-    /// reaches zero.
+    /// 8, 1 gives 2, 0 and every negative value give 1.
     /// </summary>
     internal static int NextPowerOfTwo(int x)
     {
@@ -2136,7 +2136,7 @@ internal unsafe partial class Module1
         else
         {
             int num = 1;
-            if (x != 0)
+            if (x > 0)
             {
                 do
                 {
@@ -2151,7 +2151,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// 5 gives 4, and 0 and 1 both give 1. As with NextPowerOfTwo, x must not be negative.
+    /// 5 gives 4, and 0, 1 and every negative value give 1.
     /// </summary>
     internal static int PreviousPowerOfTwo(int x)
     {
@@ -2164,7 +2164,7 @@ internal unsafe partial class Module1
         {
             int num = 1;
             x = x >> 1;
-            if (x != 0)
+            if (x > 0)
             {
                 do
                 {

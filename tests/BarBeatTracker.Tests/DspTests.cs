@@ -83,6 +83,12 @@ public unsafe class DspTests
         Assert.Equal(7.25 / 1.45, Module1.RealTimeDivide(R(t), R(r)), 12);
         Module1.RealTimeConstruct(R(r), 0, 0);
         Assert.Equal(0.0, Module1.RealTimeDivide(R(t), R(r)));
+        // Negative times round to the nearest nanosecond too.
+        Module1.RealTimeFromSeconds(R(t), -0.25);
+        Assert.Equal(-250000000L, Ns(t));
+        Module1.RealTimeFromMilliseconds(R(t), -7000);
+        Module1.RealTimeDivide(R(t), R(r), 2);
+        Assert.Equal(-3500000000L, Ns(r));
     }
 
     [Theory, InlineData(1, -250000000), InlineData(-1, 250000000), InlineData(0, -1500000000), InlineData(0, 1500000000), InlineData(-2, -1500000000)]
@@ -158,6 +164,18 @@ public unsafe class DspTests
             };
             Assert.Equal(e, p[n], 12);
         }
+        Module1.DeleteArray(p);
+    }
+
+    [Fact]
+    public void GaussianWindowOf65536Samples()
+    {
+        byte* w = stackalloc byte[16];
+        *(int*)(w + 4) = 5;
+        *(int*)(w + 8) = 65536;
+        Module1.BuildWindow((dj*)w);
+        double* p = *(double**)(w + 12);
+        Assert.True(Math.Abs(p[0] - Math.Exp(-1)) < 1e-12 && p[32768] == 1.0);
         Module1.DeleteArray(p);
     }
 
@@ -365,6 +383,8 @@ public unsafe class DspTests
             Assert.Equal(lo, Module1.PreviousPowerOfTwo(x));
         }
         Assert.False(Module1.IsPowerOfTwo(-8));
+        var negative = System.Threading.Tasks.Task.Run(() => Module1.NextPowerOfTwo(-5) == 1 && Module1.PreviousPowerOfTwo(-5) == 1);
+        Assert.True(negative.Wait(5000) && negative.Result);
         Assert.True(Module1.LessThan(-1, 0));
         Assert.False(Module1.LessThan(2, 2));
         double* z = stackalloc double[] { 1.5, 2, 0.5, -3 };
