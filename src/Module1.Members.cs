@@ -9,26 +9,27 @@ internal unsafe partial class Module1
     /// </summary>
     internal static float ko = 0.01161f;
 
-    internal static bool mb;
+    internal static bool perProcessInitialized;
 
-    internal static bool mi;
+    internal static bool nativeInitialized;
 
-    internal static bool mf;
+    internal static bool nativeInitializedByModule;
 
-    internal static bool lz;
+    internal static bool moduleLoaded;
 
-    internal static int mc;
+    internal static int appDomainCount;
 
     /// <summary>
-    /// The exit lists (ms/mw here, __onexitbegin_app_domain/__onexitend_app_domain for the
-    /// AppDomain) hold encoded delegate*&lt;void&gt; entries. Their begin and end are kept as void*,
-    /// since Mono 6.8 cannot load a pointer-to-function-pointer type.
+    /// The exit lists (__onexitbegin_m/__onexitend_m here, __onexitbegin_app_domain/
+    /// __onexitend_app_domain for the AppDomain) hold encoded delegate*&lt;void&gt; entries. Their
+    /// begin and end are kept as void*, since Mono 6.8 cannot load a pointer-to-function-pointer
+    /// type.
     /// </summary>
-    internal static void* ms;
+    internal static void* __onexitbegin_m;
 
-    internal static void* mw;
+    internal static void* __onexitend_m;
 
-    internal static uint mt;
+    internal static uint __exit_list_size;
 
     /// <summary>
     /// uint.MaxValue: no DllMain is under way, so managed code is safe.
@@ -436,19 +437,19 @@ internal unsafe partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ya()
+    internal static bool HasPerProcess()
     {
         return true;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool yb()
+    internal static bool HasNative()
     {
         return true;
     }
 
     [SecurityCritical]
-    internal static void ye()
+    internal static void EnterDefaultDomain()
     {
         if (IsNativeInitializationNeeded())
         {
@@ -457,7 +458,7 @@ internal unsafe partial class Module1
     }
 
     [SecurityCritical]
-    internal static void ys(b.LanguageSupport* d)
+    internal static void InitializeModule(b.LanguageSupport* d)
     {
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         if (isDefaultDomain)
@@ -478,14 +479,14 @@ internal unsafe partial class Module1
             if (__scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
             {
                 __scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
-                mf = true;
+                nativeInitializedByModule = true;
             }
-            mi = true;
+            nativeInitialized = true;
             initializedNative = b.Progress.Finished;
             SetHandleString((fv*)d, "The C++ module failed to load during process initialization.\n");
             initializedPerProcess = b.Progress.Started;
             _initatexit_m();
-            mb = true;
+            perProcessInitialized = true;
             initializedPerProcess = b.Progress.Finished;
         }
         SetHandleString((fv*)d, "The C++ module failed to load during appdomain initialization.\n");
@@ -493,14 +494,14 @@ internal unsafe partial class Module1
         _initatexit_app_domain();
         initializedPerAppDomain = b.Progress.Finished;
         initialized = 1;
-        lz = true;
+        moduleLoaded = true;
         InitializeUninitializer(d);
     }
 
     [SecurityCritical]
-    internal static void yv()
+    internal static void UninitializeDefaultDomain()
     {
-        if (mb || mi)
+        if (perProcessInitialized || nativeInitialized)
         {
             NativeExitCallback(null);
         }
@@ -538,10 +539,10 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static void _exit_callback()
     {
-        if (mt != 0)
+        if (__exit_list_size != 0)
         {
-            mt = 0;
-            ms = mw = RunExitList(ms, mw);
+            __exit_list_size = 0;
+            __onexitbegin_m = __onexitend_m = RunExitList(__onexitbegin_m, __onexitend_m);
         }
     }
 
@@ -556,19 +557,19 @@ internal unsafe partial class Module1
     }
 
     [SecurityCritical]
-    internal static void zi(object value)
+    internal static void AllocLockHandle(object value)
     {
         lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
     [SecurityCritical]
-    internal static object zj()
+    internal static object GetLockObject()
     {
         return lockHandle == null ? null : GCHandle.FromIntPtr(new IntPtr(lockHandle)).Target;
     }
 
     [SecurityCritical]
-    internal static void zk()
+    internal static void FreeLockHandle()
     {
         GCHandle.FromIntPtr(new IntPtr(lockHandle)).Free();
         lockHandle = null;

@@ -2272,13 +2272,13 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsNativeInitializationNeeded()
     {
-        return (byte)((ya() && !mb || yb() && !mi && (__scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)) ? 1 : 0) != 0;
+        return (byte)((HasPerProcess() && !perProcessInitialized || HasNative() && !nativeInitialized && (__scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)) ? 1 : 0) != 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetInitializedFlag()
     {
-        return lz;
+        return moduleLoaded;
     }
 
     internal static void ResetInitialized()
@@ -2321,7 +2321,7 @@ internal unsafe partial class Module1
     {
         // Set before the step it describes, so a failure in that step is reported with this text.
         SetHandleString((fv*)d, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        ye();
+        EnterDefaultDomain();
     }
 
     [SecurityCritical]
@@ -2340,21 +2340,21 @@ internal unsafe partial class Module1
 
     /// <summary>
     /// _cexit runs the CRT's termination without ending the process. The startup state then returns
-    /// to uninitialized, so a later load can start native code again. This happens only while mf is
-    /// set, and clearing mf keeps it to once.
+    /// to uninitialized, so a later load can start native code again. This happens only while
+    /// nativeInitializedByModule is set, and clearing it keeps it to once.
     /// </summary>
     [SecurityCritical]
     internal static int NativeExitCallback(void* cookie)
     {
         _exit_callback();
-        mb = false;
-        if (mf)
+        perProcessInitialized = false;
+        if (nativeInitializedByModule)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-            mf = false;
+            nativeInitializedByModule = false;
         }
-        mi = false;
+        nativeInitialized = false;
         return 0;
     }
 
@@ -2367,13 +2367,13 @@ internal unsafe partial class Module1
         // or on several threads, and only after initialisation has finished.
         if (initialized != 0 && System.Threading.Interlocked.Exchange(ref uninitialized, 1) == 0)
         {
-            // Only the caller that brings mc to zero runs yv, and it does so after the app-domain
-            // exit callbacks.
-            bool flag = System.Threading.Interlocked.Decrement(ref mc) == 0;
+            // Only the caller that brings appDomainCount to zero runs UninitializeDefaultDomain, and it
+            // does so after the app-domain exit callbacks.
+            bool flag = System.Threading.Interlocked.Decrement(ref appDomainCount) == 0;
             RunAppExitCallbacks();
             if (flag)
             {
-                yv();
+                UninitializeDefaultDomain();
             }
         }
     }
@@ -2387,11 +2387,11 @@ internal unsafe partial class Module1
         // failure, so neither is lost.
         try
         {
-            bool flag = System.Threading.Interlocked.Decrement(ref mc) == 0;
+            bool flag = System.Threading.Interlocked.Decrement(ref appDomainCount) == 0;
             RunAppExitCallbacks();
             if (flag)
             {
-                yv();
+                UninitializeDefaultDomain();
             }
         }
         catch (Exception ex)
@@ -2436,10 +2436,10 @@ internal unsafe partial class Module1
             }
             finally
             {
-                System.Threading.Interlocked.Increment(ref mc);
+                System.Threading.Interlocked.Increment(ref appDomainCount);
                 flag = true;
             }
-            ys(d);
+            InitializeModule(d);
         }
         catch (Exception ex)
         {
@@ -2522,7 +2522,7 @@ internal unsafe partial class Module1
     internal static void SetLockObject(object value)
     {
         lockHandle = null;
-        zi(value);
+        AllocLockHandle(value);
     }
 
     [DebuggerStepThrough]
@@ -2530,7 +2530,7 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static bool HasLock()
     {
-        return (byte)((zj() == null) ? 0 : 1) != 0;
+        return (byte)((GetLockObject() == null) ? 0 : 1) != 0;
     }
 
     [DebuggerStepThrough]
@@ -2552,10 +2552,10 @@ internal unsafe partial class Module1
     internal static void ExitLock()
     {
         lockCount--;
-        // zk runs only when the last nested exit brings the count to zero.
+        // FreeLockHandle runs only when the last nested exit brings the count to zero.
         if (lockCount == 0)
         {
-            zk();
+            FreeLockHandle();
         }
     }
 
@@ -2583,12 +2583,12 @@ internal unsafe partial class Module1
         int result = 0;
         if (TryEnterLock() == flag)
         {
-            // 128 bytes hold 32 four-byte entries, matching mt. The table address is stored
+            // 128 bytes hold 32 four-byte entries (__exit_list_size). The table address is stored
             // encoded, so it must go through DecodePointer before use. Begin equal to end means an
             // empty list.
-            ms = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(new IntPtr(128)).ToPointer());
-            mw = ms;
-            mt = 32U;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(new IntPtr(128)).ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32U;
             result = 1;
         }
         return result;

@@ -48,9 +48,9 @@ public unsafe class ModuleTests
         Assert.Equal(b.Progress.Finished, Module1.initializedPerProcess);
         Assert.Equal(b.Progress.Finished, Module1.initializedPerAppDomain);
         Assert.Equal(__scrt_native_startup_state.initialized, Module1.__scrt_current_native_startup_state);
-        Assert.True(Module1.mb && Module1.mi && Module1.mf);
+        Assert.True(Module1.perProcessInitialized && Module1.nativeInitialized && Module1.nativeInitializedByModule);
         Assert.False(Module1.IsNativeInitializationNeeded());
-        Assert.Equal(32u, Module1.mt);
+        Assert.Equal(32u, Module1.__exit_list_size);
         Assert.Equal(32u, Module1.__exit_list_size_app_domain);
     }
 
@@ -58,16 +58,16 @@ public unsafe class ModuleTests
     public void UnloadActsOnceAndResetsLetTheModuleLoadAgain()
     {
         calls.Clear();
-        AddExit(ref Module1.mw, &First);
+        AddExit(ref Module1.__onexitend_m, &First);
         AddExit(ref Module1.__onexitend_app_domain, &Second);
-        int loads = Module1.mc;
+        int loads = Module1.appDomainCount;
         try
         {
             Module1.DomainUnload(null, EventArgs.Empty);
             Module1.DomainUnload(null, EventArgs.Empty);
             Assert.Equal(new[] { "second", "first" }, calls);
-            Assert.Equal(loads - 1, Module1.mc);
-            Assert.False(Module1.mb || Module1.mi || Module1.mf);
+            Assert.Equal(loads - 1, Module1.appDomainCount);
+            Assert.False(Module1.perProcessInitialized || Module1.nativeInitialized || Module1.nativeInitializedByModule);
             Assert.Equal(__scrt_native_startup_state.uninitialized, Module1.__scrt_current_native_startup_state);
             Assert.True(Module1.IsNativeInitializationNeeded());
             Assert.False(Module1.HasLock());
@@ -76,8 +76,8 @@ public unsafe class ModuleTests
         {
             Reload();
         }
-        Assert.Equal(loads, Module1.mc);
-        Assert.True(Module1.mb && Module1.mi && Module1.mf && Module1.isDefaultDomain);
+        Assert.Equal(loads, Module1.appDomainCount);
+        Assert.True(Module1.perProcessInitialized && Module1.nativeInitialized && Module1.nativeInitializedByModule && Module1.isDefaultDomain);
         Assert.Equal(1, Module1.initialized);
         Assert.True(Module1.HasLock());
     }
@@ -100,7 +100,7 @@ public unsafe class ModuleTests
     {
         calls.Clear();
         AddExit(ref Module1.__onexitend_app_domain, &First);
-        int loads = Module1.mc;
+        int loads = Module1.appDomainCount;
         Module1.__scrt_native_dllmain_reason = 1;
         try
         {
@@ -119,7 +119,7 @@ public unsafe class ModuleTests
             }
         }
         Assert.Equal(new[] { "first" }, calls);
-        Assert.Equal(loads, Module1.mc);
+        Assert.Equal(loads, Module1.appDomainCount);
     }
 
     [Fact]
@@ -129,7 +129,7 @@ public unsafe class ModuleTests
         Module1.EnterLock();
         Assert.True(Module1.TryEnterLock());
         Assert.Equal(count + 2, Module1.lockCount);
-        Assert.Same(Module1.zj(), ((GCHandle)Module1.GetLockHandle()).Target);
+        Assert.Same(Module1.GetLockObject(), ((GCHandle)Module1.GetLockHandle()).Target);
         Module1.ExitLock();
         Module1.LeaveLock();
         Assert.True(Module1.HasLock());
