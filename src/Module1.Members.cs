@@ -77,7 +77,7 @@ internal unsafe partial class Module1
     /// Tidies a string. When built with a heap buffer, its first newSize chars move inline and the
     /// buffer is freed. The string is then inline: capacity 15, size newSize, terminated.
     /// </summary>
-    internal static void ni(std.ad* d, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
+    internal static void TidyString(std.ad* d, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
     {
         uint capacity = *(uint*)((nint)d + 20);
         if (_Built && 16 <= capacity)
@@ -98,7 +98,7 @@ internal unsafe partial class Module1
     /// Assigns _Count chars from _Ptr, which may lie in the string itself. A count above the
     /// capacity moves the string to a heap buffer of at least 1.5 times the old capacity.
     /// </summary>
-    internal static std.ad* nj(std.ad* d, sbyte* _Ptr, uint _Count)
+    internal static std.ad* AssignChars(std.ad* d, sbyte* _Ptr, uint _Count)
     {
         uint capacity = *(uint*)((nint)d + 20);
         if (capacity < _Count)
@@ -110,7 +110,7 @@ internal unsafe partial class Module1
             }
             sbyte* ptr = (sbyte*)Allocate(newCapacity + 1, 1, true);
             memmove(ptr, _Ptr, _Count);
-            ni(d, true, 0);
+            TidyString(d, true, 0);
             *(sbyte**)d = ptr;
             *(int*)((nint)d + 20) = (int)newCapacity;
         }
@@ -153,32 +153,32 @@ internal unsafe partial class Module1
         *(uint*)((nint)d + 8) = (uint)ptr + newCapacity * _Size;
     }
 
-    internal static void ro(std.ct* d, uint _Count)
+    internal static void GrowFeatureList(std.ct* d, uint _Count)
     {
         GrowVector(d, _Count, 60);
     }
 
-    internal static void rs(std.co* d, uint _Count)
+    internal static void GrowOutputList(std.co* d, uint _Count)
     {
         GrowVector(d, _Count, 148);
     }
 
-    internal static void rv(std.af* d, uint _Count)
+    internal static void GrowParameterList(std.af* d, uint _Count)
     {
         GrowVector(d, _Count, 128);
     }
 
-    internal static void ut(std.dp* d, uint _Count)
+    internal static void GrowDoubleMatrix(std.dp* d, uint _Count)
     {
         GrowVector(d, _Count, 12);
     }
 
-    internal static void ur(std.dq* d, uint _Count)
+    internal static void GrowFloatMatrix(std.dq* d, uint _Count)
     {
         GrowVector(d, _Count, 12);
     }
 
-    internal static void qt(std.cs* d, double* _Val)
+    internal static void PushBackDouble(std.cs* d, double* _Val)
     {
         // Read first: _Val may lie in the storage that growing frees.
         double value = *_Val;
@@ -190,7 +190,7 @@ internal unsafe partial class Module1
         *(int*)((nint)d + 4) = *(int*)((nint)d + 4) + 8;
     }
 
-    internal static void rw(std.ag* d)
+    internal static void TidyIndexVector(std.ag* d)
     {
         TidyIntVector((std.ah*)d);
     }
@@ -219,8 +219,8 @@ internal unsafe partial class Module1
 
     private static void CopyString(std.ad* d, std.ad* _Right)
     {
-        ni(d, false, 0);
-        nj(d, StringChars(_Right), *(uint*)((nint)_Right + 16));
+        TidyString(d, false, 0);
+        AssignChars(d, StringChars(_Right), *(uint*)((nint)_Right + 16));
     }
 
     private static void TidyStringVector(void* d)
@@ -229,7 +229,7 @@ internal unsafe partial class Module1
         {
             for (uint item = *(uint*)d; item != *(uint*)((nint)d + 4); item += 24)
             {
-                ni((std.ad*)item, true, 0);
+                TidyString((std.ad*)item, true, 0);
             }
             Deallocate(*(void**)d, (*(uint*)((nint)d + 8) - *(uint*)d) / 24, 24);
             *(int*)d = 0;
@@ -238,14 +238,14 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static void pn(_VampPlugin.Vamp.Plugin.Feature* d, _VampPlugin.Vamp.Plugin.Feature* _Right)
+    internal static void CopyFeature(_VampPlugin.Vamp.Plugin.Feature* d, _VampPlugin.Vamp.Plugin.Feature* _Right)
     {
         memmove(d, _Right, 24);
         CopyVector((void*)((nint)d + 24), (void*)((nint)_Right + 24), 4, false);
         CopyString((std.ad*)((nint)d + 36), (std.ad*)((nint)_Right + 36));
     }
 
-    internal static void pm(_VampPlugin.Vamp.Plugin.OutputDescriptor* d, _VampPlugin.Vamp.Plugin.OutputDescriptor* _Right)
+    internal static void CopyOutputDescriptor(_VampPlugin.Vamp.Plugin.OutputDescriptor* d, _VampPlugin.Vamp.Plugin.OutputDescriptor* _Right)
     {
         for (int offset = 0; offset < 96; offset += 24)
         {
@@ -256,7 +256,7 @@ internal unsafe partial class Module1
         memmove((void*)((nint)d + 116), (void*)((nint)_Right + 116), 32);
     }
 
-    internal static void oz(_VampPlugin.Vamp.PluginBase.ParameterDescriptor* d, _VampPlugin.Vamp.PluginBase.ParameterDescriptor* _Right)
+    internal static void CopyParameterDescriptor(_VampPlugin.Vamp.PluginBase.ParameterDescriptor* d, _VampPlugin.Vamp.PluginBase.ParameterDescriptor* _Right)
     {
         for (int offset = 0; offset < 96; offset += 24)
         {
@@ -269,9 +269,9 @@ internal unsafe partial class Module1
     /// <summary>
     /// Destroys a Feature; bit 1 of the flags also frees its block.
     /// </summary>
-    internal static void ts(_VampPlugin.Vamp.Plugin.Feature* d, uint _Flags)
+    internal static void DestroyFeature(_VampPlugin.Vamp.Plugin.Feature* d, uint _Flags)
     {
-        ni((std.ad*)((nint)d + 36), true, 0);
+        TidyString((std.ad*)((nint)d + 36), true, 0);
         TidyFloatVector((std.cq*)((nint)d + 24));
         if ((_Flags & 1) != 0)
         {
@@ -279,21 +279,21 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static void qm(_VampPlugin.Vamp.Plugin.OutputDescriptor* d)
+    internal static void DestroyOutputDescriptor(_VampPlugin.Vamp.Plugin.OutputDescriptor* d)
     {
         TidyStringVector((void*)((nint)d + 104));
         for (int offset = 72; offset >= 0; offset -= 24)
         {
-            ni((std.ad*)((nint)d + offset), true, 0);
+            TidyString((std.ad*)((nint)d + offset), true, 0);
         }
     }
 
-    internal static void qe(_VampPlugin.Vamp.PluginBase.ParameterDescriptor* d)
+    internal static void DestroyParameterDescriptor(_VampPlugin.Vamp.PluginBase.ParameterDescriptor* d)
     {
         TidyStringVector((void*)((nint)d + 116));
         for (int offset = 72; offset >= 0; offset -= 24)
         {
-            ni((std.ad*)((nint)d + offset), true, 0);
+            TidyString((std.ad*)((nint)d + offset), true, 0);
         }
     }
 
@@ -301,7 +301,7 @@ internal unsafe partial class Module1
     /// The head node of an empty tree: left, parent and right point at itself, it is black (1) and
     /// it is the nil node.
     /// </summary>
-    internal static std.dc* sj(std.cy* d)
+    internal static std.dc* AllocateTreeHead(std.cy* d)
     {
         std.dc* node = (std.dc*)Allocate(1, 32, true);
         *(std.dc**)node = node;

@@ -791,7 +791,7 @@ internal unsafe partial class Module1
         }
         *(int*)((nint)d + 16) = *(int*)((nint)_Right + 16);
         *(int*)((nint)d + 20) = *(int*)((nint)_Right + 20);
-        ni(_Right, false, 0u);
+        TidyString(_Right, false, 0u);
     }
 
     internal static std.aj* Ends(std.aj* _Ostr)
@@ -892,7 +892,7 @@ internal unsafe partial class Module1
         int last = *(int*)((nint)d + 4);
         bool inside = (uint)_Val < (uint)last && !((uint)(*(int*)d) > (uint)_Val);
         _VampPlugin.Vamp.Plugin.Feature* source;
-        // _Val may point at an element of this same vector. Growing with ro can move the storage,
+        // _Val may point at an element of this same vector. GrowFeatureList can move the storage,
         // so the element's index is taken first and its address is rebuilt from the new begin.
         // Example: _Val at begin + 120 is index 2 of 60-byte elements and is read again at the new
         // begin + 120.
@@ -900,10 +900,10 @@ internal unsafe partial class Module1
         {
             int index = (int)(((nint)_Val - *(int*)d) / 60);
             // The vector is full when end equals the end-of-storage pointer at offset 8. Only then
-            // is ro called to grow it by one.
+            // is GrowFeatureList called to grow it by one.
             if (last == *(int*)((nint)d + 8))
             {
-                ro(d, 1u);
+                GrowFeatureList(d, 1u);
             }
             source = (_VampPlugin.Vamp.Plugin.Feature*)(index * 60 + *(int*)d);
         }
@@ -911,7 +911,7 @@ internal unsafe partial class Module1
         {
             if (last == *(int*)((nint)d + 8))
             {
-                ro(d, 1u);
+                GrowFeatureList(d, 1u);
             }
             source = _Val;
         }
@@ -921,7 +921,7 @@ internal unsafe partial class Module1
         {
             if (dest != null)
             {
-                pn(dest, source);
+                CopyFeature(dest, source);
             }
             constructed = true;
         }
@@ -952,12 +952,12 @@ internal unsafe partial class Module1
         _VampPlugin.Vamp.Plugin.OutputDescriptor* source;
         if (inside)
         {
-            // Same self-reference handling as PushBackFeature, with 148-byte elements and rs for
-            // growth.
+            // Same self-reference handling as PushBackFeature, with 148-byte elements and
+            // GrowOutputList for growth.
             int index = (int)(((nint)_Val - *(int*)d) / 148);
             if (last == *(int*)((nint)d + 8))
             {
-                rs(d, 1u);
+                GrowOutputList(d, 1u);
             }
             source = (_VampPlugin.Vamp.Plugin.OutputDescriptor*)(index * 148 + *(int*)d);
         }
@@ -965,7 +965,7 @@ internal unsafe partial class Module1
         {
             if (last == *(int*)((nint)d + 8))
             {
-                rs(d, 1u);
+                GrowOutputList(d, 1u);
             }
             source = _Val;
         }
@@ -975,7 +975,7 @@ internal unsafe partial class Module1
         {
             if (dest != null)
             {
-                pm(dest, source);
+                CopyOutputDescriptor(dest, source);
             }
             constructed = true;
         }
@@ -1020,7 +1020,7 @@ internal unsafe partial class Module1
             int index = (int)((nint)_Val - *(int*)d >> 7);
             if (last == *(int*)((nint)d + 8))
             {
-                rv(d, 1u);
+                GrowParameterList(d, 1u);
             }
             source = (_VampPlugin.Vamp.PluginBase.ParameterDescriptor*)(index * 128 + *(int*)d);
         }
@@ -1028,7 +1028,7 @@ internal unsafe partial class Module1
         {
             if (last == *(int*)((nint)d + 8))
             {
-                rv(d, 1u);
+                GrowParameterList(d, 1u);
             }
             source = _Val;
         }
@@ -1038,7 +1038,7 @@ internal unsafe partial class Module1
         {
             if (dest != null)
             {
-                oz(dest, source);
+                CopyParameterDescriptor(dest, source);
             }
             constructed = true;
         }
@@ -1070,7 +1070,7 @@ internal unsafe partial class Module1
 
     internal static void DestroyIndexVector(std.ag* d)
     {
-        rw((std.ag*)d);
+        TidyIndexVector((std.ag*)d);
     }
 
     /// <summary>
@@ -1094,7 +1094,7 @@ internal unsafe partial class Module1
             while (*ptr != 0);
             count = (uint)(int)(ptr - _Ptr);
         }
-        return nj(d, _Ptr, count);
+        return AssignChars(d, _Ptr, count);
     }
 
     internal static void FreeTreeHead(std.cy* d)
@@ -1142,8 +1142,8 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Each element from begin to end goes through qm before the storage is freed. Slots between
-    /// end and capacity are never touched.
+    /// Each element from begin to end goes through DestroyOutputDescriptor before the storage is
+    /// freed. Slots between end and capacity are never touched.
     /// </summary>
     internal static void TidyOutputList(std.co* d)
     {
@@ -1155,7 +1155,7 @@ internal unsafe partial class Module1
             {
                 do
                 {
-                    qm(item);
+                    DestroyOutputDescriptor(item);
                     item = (_VampPlugin.Vamp.Plugin.OutputDescriptor*)((nint)item + 148);
                 }
                 while (item != last);
@@ -1179,7 +1179,7 @@ internal unsafe partial class Module1
             {
                 do
                 {
-                    qe(item);
+                    DestroyParameterDescriptor(item);
                     item = (_VampPlugin.Vamp.PluginBase.ParameterDescriptor*)((nint)item + 128);
                 }
                 while (item != last);
@@ -1249,13 +1249,14 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Both words are zeroed before sj runs, and sj's result is stored in the first word.
+    /// Both words are zeroed before AllocateTreeHead runs, and its result is stored in the first
+    /// word.
     /// </summary>
     internal static std.cy* ConstructTree(std.cy* d, std.cz* _Parg)
     {
         *(int*)d = 0;
         *(int*)((nint)d + 4) = 0;
-        *(int*)d = (int)sj((std.cy*)d);
+        *(int*)d = (int)AllocateTreeHead((std.cy*)d);
         return d;
     }
 
@@ -1303,7 +1304,7 @@ internal unsafe partial class Module1
     {
         *(int*)d = 0;
         *(int*)((nint)d + 4) = 0;
-        *(int*)d = (int)sj((std.cy*)d);
+        *(int*)d = (int)AllocateTreeHead((std.cy*)d);
         return d;
     }
 
@@ -1323,7 +1324,7 @@ internal unsafe partial class Module1
             {
                 do
                 {
-                    ts(item, 0u);
+                    DestroyFeature(item, 0u);
                     item = (_VampPlugin.Vamp.Plugin.Feature*)((nint)item + 60);
                 }
                 while (item != last);
@@ -1951,12 +1952,12 @@ internal unsafe partial class Module1
         int i = 0;
         std.cs* beats = (std.cs*)((nint)d + 60);
         // (end − begin) & −8 is nonzero when at least one 8-byte double is present. Each one goes
-        // to qt with beatsd, in order.
+        // to PushBackDouble with beatsd, in order.
         if (0 < (*(int*)((nint)beats + 4) - *(int*)beats & -8))
         {
             do
             {
-                qt(beatsd, (double*)(i * 8 + *(int*)beats));
+                PushBackDouble(beatsd, (double*)(i * 8 + *(int*)beats));
                 i++;
             }
             while (i < *(int*)((nint)beats + 4) - *(int*)beats >> 3);
@@ -1988,7 +1989,7 @@ internal unsafe partial class Module1
             uint index = (uint)(int)(((nint)_Val - *(int*)d) / 12);
             if ((int)num == *(int*)((nint)d + 8))
             {
-                ut(d, 1u);
+                GrowDoubleMatrix(d, 1u);
             }
             std.cs* ptr = *(std.cs**)((nint)d + 4);
             if (ptr != null)
@@ -2000,7 +2001,7 @@ internal unsafe partial class Module1
         }
         if ((int)num == *(int*)((nint)d + 8))
         {
-            ut(d, 1u);
+            GrowDoubleMatrix(d, 1u);
         }
         std.cs* ptr2 = *(std.cs**)((nint)d + 4);
         if (ptr2 != null)
@@ -2013,13 +2014,13 @@ internal unsafe partial class Module1
     internal static void PushBackFloatVector(std.dq* d, std.cq* _Val)
     {
         uint num = (uint)(*(int*)((nint)d + 4));
-        // As PushBackDoubleVector, for float vectors, with ur for growth.
+        // As PushBackDoubleVector, for float vectors, with GrowFloatMatrix for growth.
         if ((uint)_Val < num && !((uint)(*(int*)d) > (uint)_Val))
         {
             uint index = (uint)(int)(((nint)_Val - *(int*)d) / 12);
             if ((int)num == *(int*)((nint)d + 8))
             {
-                ur(d, 1u);
+                GrowFloatMatrix(d, 1u);
             }
             std.cq* ptr = *(std.cq**)((nint)d + 4);
             if (ptr != null)
@@ -2031,7 +2032,7 @@ internal unsafe partial class Module1
         }
         if ((int)num == *(int*)((nint)d + 8))
         {
-            ur(d, 1u);
+            GrowFloatMatrix(d, 1u);
         }
         std.cq* ptr2 = *(std.cq**)((nint)d + 4);
         if (ptr2 != null)

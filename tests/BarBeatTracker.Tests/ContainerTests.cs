@@ -8,7 +8,7 @@ public unsafe class ContainerTests
     {
         sbyte* p = stackalloc sbyte[v.Length + 1];
         for (int i = 0; i < v.Length; i++) p[i] = (sbyte)v[i];
-        if (fresh) Module1.ni((std.ad*)s, false, 0);
+        if (fresh) Module1.TidyString((std.ad*)s, false, 0);
         Module1.AssignCString((std.ad*)s, p);
         return s;
     }
@@ -20,7 +20,7 @@ public unsafe class ContainerTests
     // A descriptor: empty strings but the name, one value name in the vector at vec.
     static void Desc(byte* d, int vec, string name)
     {
-        for (int i = 0; i < 96; i += 24) Module1.ni((std.ad*)(d + i), false, 0);
+        for (int i = 0; i < 96; i += 24) Module1.TidyString((std.ad*)(d + i), false, 0);
         S(d + 24, name);
         byte* v = (byte*)Module1.Allocate(1, 24, true);
         S(v, name + " and its value name");
@@ -45,7 +45,7 @@ public unsafe class ContainerTests
         *(float**)(f + 24) = vals;
         *(float**)(f + 28) = *(float**)(f + 32) = vals + 2;
         S(f + 36, "a label over 15 chars");
-        Module1.ro((std.ct*)fl, 3);
+        Module1.GrowFeatureList((std.ct*)fl, 3);
         Push(60, fl, f);
         Push(60, fl, f);
         std.fs b, e; std.fr b2, e2;
@@ -66,7 +66,7 @@ public unsafe class ContainerTests
         Module1.TidyFeatureList((std.ct*)fl);
         Assert.True(Back(gl, gs));
         Assert.Equal(0, *(int*)fl | *(int*)(fl + 4) | *(int*)(fl + 8));
-        Module1.ts((_VampPlugin.Vamp.Plugin.Feature*)f, 0);
+        Module1.DestroyFeature((_VampPlugin.Vamp.Plugin.Feature*)f, 0);
 
         // Output and parameter descriptors: size, value names, sampleRate / defaultValue.
         foreach (var (size, vec, num) in new[] { (148, 104, 140), (128, 116, 104) })
@@ -90,8 +90,8 @@ public unsafe class ContainerTests
             else Module1.DestroyParameterList((std.af*)m);
             Assert.True(Back(names, 24));
             Assert.Equal(0, *(int*)m | *(int*)(m + 4) | *(int*)(m + 8));
-            if (size == 148) Module1.qm((_VampPlugin.Vamp.Plugin.OutputDescriptor*)d);
-            else Module1.qe((_VampPlugin.Vamp.PluginBase.ParameterDescriptor*)d);
+            if (size == 148) Module1.DestroyOutputDescriptor((_VampPlugin.Vamp.Plugin.OutputDescriptor*)d);
+            else Module1.DestroyParameterDescriptor((_VampPlugin.Vamp.PluginBase.ParameterDescriptor*)d);
         }
     }
 
@@ -102,12 +102,12 @@ public unsafe class ContainerTests
         byte* e = stackalloc byte[size], v = stackalloc byte[12];
         if (size == 60)
         {
-            Module1.ni((std.ad*)(e + 36), false, 0);
+            Module1.TidyString((std.ad*)(e + 36), false, 0);
             e[0] = 1; *(int*)(e + 4) = 123456;
         }
         else
         {
-            for (int i = 0; i < 96; i += 24) Module1.ni((std.ad*)(e + i), false, 0);
+            for (int i = 0; i < 96; i += 24) Module1.TidyString((std.ad*)(e + i), false, 0);
             S(e, "own element", false);
         }
         Push(size, v, e);
@@ -144,8 +144,8 @@ public unsafe class ContainerTests
         C(t)[3] = (sbyte)'T';
         Assert.Equal(1, Module1.CompareChars(C(s), k, C(t), k));
         Assert.Equal(-1, Module1.CompareChars(C(t), k, C(s), k));
-        Module1.ni((std.ad*)s, true, 0);
-        Module1.ni((std.ad*)t, true, 0);
+        Module1.TidyString((std.ad*)s, true, 0);
+        Module1.TidyString((std.ad*)t, true, 0);
         void* buf = Module1.NewArray(48);
         *(void**)fu = buf;
         Module1.FreeCharBuffer((msclr.interop.details.fu*)fu);
@@ -164,7 +164,7 @@ public unsafe class ContainerTests
         Assert.Equal(0, *(int*)(a + 16));
         Assert.Equal(15, *(int*)(a + 20));
         Assert.Equal(0, a[0]);
-        Module1.ni((std.ad*)b, true, 0);
+        Module1.TidyString((std.ad*)b, true, 0);
     }
 
     [Theory, InlineData("ab", "abc"), InlineData("abc", "ab"), InlineData("\u00e9", "z"), InlineData("a\u007f", "a\u0080")]
@@ -184,7 +184,7 @@ public unsafe class ContainerTests
         n[12] = n[13] = 0;
         *(int*)(n + 16) = key;
         *(int*)(n + 20) = *(int*)(n + 24) = *(int*)(n + 28) = 0;
-        Module1.ni((std.ad*)(f + 36), false, 0);
+        Module1.TidyString((std.ad*)(f + 36), false, 0);
         Push(60, n + 20, f);
         return n;
     }
