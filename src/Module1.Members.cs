@@ -7,7 +7,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// The tracker's step in seconds: 512 samples at 44100 Hz.
     /// </summary>
-    internal static float ko = 0.01161f;
+    internal static float trackerStepSeconds = 0.01161f;
 
     internal static bool perProcessInitialized;
 
@@ -316,7 +316,7 @@ internal unsafe partial class Module1
     /// Resets the tracker data (BarBeatTrackerData): the detection-function output is cleared,
     /// the DownBeat's audio buffer released and the origin set to zero.
     /// </summary>
-    internal static void pt(uint data)
+    internal static void ResetTrackerData(uint data)
     {
         *(int*)((nint)data + 8) = *(int*)((nint)data + 4);
         ResetAudioBuffer(*(DownBeat**)data);
@@ -324,7 +324,7 @@ internal unsafe partial class Module1
         *(int*)((nint)data + 20) = 0;
     }
 
-    internal static Decimator* vo(Decimator* d, uint inLength, uint decFactor)
+    internal static Decimator* ConstructDecimator(Decimator* d, uint inLength, uint decFactor)
     {
         *(int*)((nint)d + 8) = (int)inLength;
         *(int*)((nint)d + 16) = (int)decFactor;
@@ -355,7 +355,7 @@ internal unsafe partial class Module1
         return d;
     }
 
-    internal static FFT* wq(FFT* d, uint n)
+    internal static FFT* ConstructFft(FFT* d, uint n)
     {
         *(int*)d = (int)n;
         return d;
@@ -366,7 +366,7 @@ internal unsafe partial class Module1
     /// takes the opposite sign and divides by the size. A size that is not a power of two leaves
     /// the outputs untouched.
     /// </summary>
-    internal static void wu(FFT* d, [MarshalAs(UnmanagedType.U1)] bool inverse, double* realIn, double* imagIn, double* realOut, double* imagOut)
+    internal static void FftProcess(FFT* d, [MarshalAs(UnmanagedType.U1)] bool inverse, double* realIn, double* imagIn, double* realOut, double* imagOut)
     {
         int n = *(int*)d;
         if (!IsPowerOfTwo(n))
@@ -424,7 +424,7 @@ internal unsafe partial class Module1
     /// sits 24 bytes into the object: an allocated buffer that is not frozen is freed, then the
     /// high-water mark and the allocated and frozen flags are cleared.
     /// </summary>
-    internal static void ny(std.strstream* d)
+    internal static void DestroyStrstream(std.strstream* d)
     {
         std.strstreambuf* buf = (std.strstreambuf*)((nint)d - 88);
         int mode = *(int*)((nint)buf + 68);

@@ -612,12 +612,12 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// The ios base sits 112 bytes into the object. ny runs on it before DestroyIosBase.
+    /// The ios base sits 112 bytes into the object. DestroyStrstream runs on it before DestroyIosBase.
     /// </summary>
     internal static void DestroyStrstreamBase(std.strstream* d)
     {
         std.strstream* d2 = (std.strstream*)((nint)d + 112);
-        ny(d2);
+        DestroyStrstream(d2);
         DestroyIosBase((std.al*)d2);
     }
 
@@ -851,19 +851,19 @@ internal unsafe partial class Module1
 
     internal static void ResetTracker(BarBeatTracker* d)
     {
-        // The pointer at offset 8 goes to pt only when it is nonzero.
+        // The pointer at offset 8 goes to ResetTrackerData only when it is nonzero.
         uint num = (uint)(*(int*)((nint)d + 8));
         if (num != 0)
         {
-            pt(num);
+            ResetTrackerData(num);
         }
     }
 
     internal static uint GetTrackerStepSize(BarBeatTracker* d)
     {
-        // The float at offset 4 times ko, plus 0.0001 so that a product meant to be whole but a
-        // hair under does not truncate one lower: 511.99999 becomes 512.
-        uint num = (uint)((double)(*(float*)((nint)d + 4)) * (double)ko + 0.0001);
+        // The float at offset 4 times trackerStepSeconds, plus 0.0001 so that a product meant to be
+        // whole but a hair under does not truncate one lower: 511.99999 becomes 512.
+        uint num = (uint)((double)(*(float*)((nint)d + 4)) * (double)trackerStepSeconds + 0.0001);
         uint result;
         // Never less than 1, so the step is never zero.
         if (num <= 1)
@@ -1833,7 +1833,7 @@ internal unsafe partial class Module1
                 {
                     if (_Right != null)
                     {
-                        result = vo(_Right, (uint)(*(int*)((nint)d + 12)), (uint)(*(int*)((nint)d + 8)));
+                        result = ConstructDecimator(_Right, (uint)(*(int*)((nint)d + 12)), (uint)(*(int*)((nint)d + 8)));
                     }
                     else
                     {
@@ -1843,8 +1843,8 @@ internal unsafe partial class Module1
                 }
                 finally
                 {
-                    // If vo throws, the raw 248 bytes are released with the sized delete and the
-                    // exception continues. The Decimator field is not written.
+                    // If ConstructDecimator throws, the raw 248 bytes are released with the sized
+                    // delete and the exception continues. The Decimator field is not written.
                     if (!constructed)
                     {
                         delete(_Right, 248u);
@@ -1865,7 +1865,7 @@ internal unsafe partial class Module1
                 {
                     if (_Right2 != null)
                     {
-                        result2 = vo(_Right2, (uint)(*(int*)((nint)d + 12)), 8);
+                        result2 = ConstructDecimator(_Right2, (uint)(*(int*)((nint)d + 12)), 8);
                     }
                     else
                     {
@@ -1888,7 +1888,7 @@ internal unsafe partial class Module1
                 {
                     if (_Right3 != null)
                     {
-                        result3 = vo(_Right3, (uint)(*(int*)((nint)d + 12)) >> 3, (uint)(*(int*)((nint)d + 8)) >> 3);
+                        result3 = ConstructDecimator(_Right3, (uint)(*(int*)((nint)d + 12)) >> 3, (uint)(*(int*)((nint)d + 8)) >> 3);
                     }
                     else
                     {
@@ -2052,8 +2052,8 @@ internal unsafe partial class Module1
     {
         *(int*)((nint)d + 0) = (int)nsamples;
         *(int*)((nint)d + 4) = 0;
-        // The FFT pointer was zeroed just above. If wq throws, the 8 bytes are freed with the
-        // sized delete and the pointer keeps that zero.
+        // The FFT pointer was zeroed just above. If ConstructFft throws, the 8 bytes are freed with
+        // the sized delete and the pointer keeps that zero.
         FFT* _Right = (FFT*)@new(8u);
         FFT* result2;
         bool constructed = false;
@@ -2061,7 +2061,7 @@ internal unsafe partial class Module1
         {
             if (_Right != null)
             {
-                result2 = wq(_Right, (uint)(*(int*)((nint)d + 0)));
+                result2 = ConstructFft(_Right, (uint)(*(int*)((nint)d + 0)));
             }
             else
             {
@@ -2093,7 +2093,7 @@ internal unsafe partial class Module1
     internal static void FftRealForward(FFTReal* d, [MarshalAs(UnmanagedType.U1)] bool inverse, double* realIn, double* realOut, double* imagOut)
     {
         // Passes null for the imaginary input, so the input is real only.
-        wu(*(FFT**)((nint)d + 4), inverse, realIn, null, realOut, imagOut);
+        FftProcess(*(FFT**)((nint)d + 4), inverse, realIn, null, realOut, imagOut);
     }
 
     /// <summary>
