@@ -1,14 +1,8 @@
 using System;
 using System.Diagnostics;
-using System.Threading;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Runtime.ConstrainedExecution;
-using System.Diagnostics.CodeAnalysis;
-using System.Resources;
-using System.Windows.Forms;
-using System.Reflection;
-using System.Xml.Serialization;
 
 using System.Runtime.CompilerServices;
 
@@ -778,7 +772,7 @@ internal unsafe partial class Module1
             uint num = (uint)(*(int*)((nint)_Right + 16) + 1);
             if (num != 0)
             {
-                memmove((void*)d, (void*)_Right, num);
+                memmove(d, _Right, num);
             }
         }
         else
@@ -879,12 +873,12 @@ internal unsafe partial class Module1
 
     internal static void DestroyFloatVector(std.cq* d)
     {
-        TidyFloatVector((std.cq*)d);
+        TidyFloatVector(d);
     }
 
     internal static void DestroyDoubleVector(std.cs* d)
     {
-        TidyDoubleVector((std.cs*)d);
+        TidyDoubleVector(d);
     }
 
     internal static void PushBackFeature(std.ct* d, _VampPlugin.Vamp.Plugin.Feature* _Val)
@@ -991,7 +985,7 @@ internal unsafe partial class Module1
 
     internal static void DestroyOutputList(std.co* d)
     {
-        TidyOutputList((std.co*)d);
+        TidyOutputList(d);
     }
 
     /// <summary>
@@ -1054,7 +1048,7 @@ internal unsafe partial class Module1
 
     internal static void DestroyParameterList(std.af* d)
     {
-        TidyParameterList((std.af*)d);
+        TidyParameterList(d);
     }
 
     internal static std.af* MoveParameterList(std.af* d, std.af* _Right)
@@ -1070,7 +1064,7 @@ internal unsafe partial class Module1
 
     internal static void DestroyIndexVector(std.ag* d)
     {
-        TidyIndexVector((std.ag*)d);
+        TidyIndexVector(d);
     }
 
     /// <summary>
@@ -1256,14 +1250,14 @@ internal unsafe partial class Module1
     {
         *(int*)d = 0;
         *(int*)((nint)d + 4) = 0;
-        *(int*)d = (int)AllocateTreeHead((std.cy*)d);
+        *(int*)d = (int)AllocateTreeHead(d);
         return d;
     }
 
     internal static std.cw* TreeHeadIterator(std.cp* d, std.cw* e)
     {
         *(int*)e = *(int*)d;
-        return (std.cw*)e;
+        return e;
     }
 
     internal static void SwapTree(std.cp* d, std.cp* _Right, std.ac __unnamed001)
@@ -1304,7 +1298,7 @@ internal unsafe partial class Module1
     {
         *(int*)d = 0;
         *(int*)((nint)d + 4) = 0;
-        *(int*)d = (int)AllocateTreeHead((std.cy*)d);
+        *(int*)d = (int)AllocateTreeHead(d);
         return d;
     }
 
@@ -1339,25 +1333,25 @@ internal unsafe partial class Module1
     internal static std.ci* IntVectorEnd(std.ah* d, std.ci* e)
     {
         *(int*)e = *(int*)((nint)d + 4);
-        return (std.ci*)e;
+        return e;
     }
 
     internal static std.ci* IntVectorBegin(std.ah* d, std.ci* e)
     {
         *(int*)e = *(int*)d;
-        return (std.ci*)e;
+        return e;
     }
 
     internal static std.cj* IndexVectorEnd(std.ag* d, std.cj* e)
     {
         *(int*)e = *(int*)((nint)d + 4);
-        return (std.cj*)e;
+        return e;
     }
 
     internal static std.cj* IndexVectorBegin(std.ag* d, std.cj* e)
     {
         *(int*)e = *(int*)d;
-        return (std.cj*)e;
+        return e;
     }
 
     internal static void FreeTreeNode(std.cp* d, std.dc* _Newnode)
@@ -1592,12 +1586,12 @@ internal unsafe partial class Module1
 
     internal static void DestroyFloatMatrix(std.dq* d)
     {
-        TidyFloatMatrix((std.dq*)d);
+        TidyFloatMatrix(d);
     }
 
     internal static void DestroyDoubleMatrix(std.dp* d)
     {
-        TidyDoubleMatrix((std.dp*)d);
+        TidyDoubleMatrix(d);
     }
 
     /// <summary>
@@ -1650,13 +1644,13 @@ internal unsafe partial class Module1
     internal static std.dn* DoubleVectorEnd(std.cs* d, std.dn* e)
     {
         *(int*)e = *(int*)((nint)d + 4);
-        return (std.dn*)e;
+        return e;
     }
 
     internal static std.dn* DoubleVectorBegin(std.cs* d, std.dn* e)
     {
         *(int*)e = *(int*)d;
-        return (std.dn*)e;
+        return e;
     }
 
     internal static int* CopyInts(int* _First, int* _Last, int* _Dest)
@@ -1927,7 +1921,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static float* GetBufferedAudio(DownBeat* d, uint* length)
     {
-        *(uint*)length = (uint)(*(int*)((nint)d + 36));
+        *length = (uint)(*(int*)((nint)d + 36));
         return *(float**)((nint)d + 24);
     }
 
@@ -2077,7 +2071,7 @@ internal unsafe partial class Module1
             }
         }
         *(FFT**)((nint)d + 4) = result2;
-        return (FFTReal*)d;
+        return d;
     }
 
     internal static void DestroyFftReal(FFTReal* d)
@@ -2101,8 +2095,8 @@ internal unsafe partial class Module1
     /// </summary>
     internal static double PrincipalArgument(double ang)
     {
-        double num = ang + 3.1415926535897931;
-        return num - Math.Floor(num / -6.2831853071795862) * -6.2831853071795862 + 3.1415926535897931;
+        double num = ang + Math.PI;
+        return num - Math.Floor(num / -6.2831853071795862) * -6.2831853071795862 + Math.PI;
     }
 
     /// <summary>
@@ -2194,13 +2188,13 @@ internal unsafe partial class Module1
     internal static std.ft* IntVectorEnd(std.ah* d, std.ft* e)
     {
         *(int*)e = *(int*)((nint)d + 4);
-        return (std.ft*)e;
+        return e;
     }
 
     internal static std.ft* IntVectorBegin(std.ah* d, std.ft* e)
     {
         *(int*)e = *(int*)d;
-        return (std.ft*)e;
+        return e;
     }
 
     internal static void FreeCharBuffer(msclr.interop.details.fu* d)
@@ -2211,7 +2205,7 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool LessThan(int _Left, int _Right)
     {
-        return (byte)((_Left < _Right) ? 1 : 0) != 0;
+        return _Left < _Right;
     }
 
     internal static std.fr* FeatureListEnd(std.ct* d, std.fr* e)
@@ -2259,7 +2253,7 @@ internal unsafe partial class Module1
     {
         // DllMain reasons 0 and 1 are process detach and attach, which run under the loader lock.
         // Managed code is allowed only for later reasons.
-        return (((__scrt_native_dllmain_reason > 1U) ? 1 : 0) != 0);
+        return __scrt_native_dllmain_reason > 1U;
     }
 
     [SecuritySafeCritical]
@@ -2273,7 +2267,8 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsNativeInitializationNeeded()
     {
-        return (byte)((HasPerProcess() && !perProcessInitialized || HasNative() && !nativeInitialized && (__scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)) ? 1 : 0) != 0;
+        return HasPerProcess() && !perProcessInitialized
+            || HasNative() && !nativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -2458,9 +2453,9 @@ internal unsafe partial class Module1
             // is passed in that case.
             if (flag)
             {
-                Cleanup(d, (Exception)null);
+                Cleanup(d, null);
             }
-            ThrowModuleLoadException(GetHandleString((fv*)d), (Exception)null);
+            ThrowModuleLoadException(GetHandleString((fv*)d), null);
         }
     }
 
@@ -2531,7 +2526,7 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static bool HasLock()
     {
-        return (byte)((GetLockObject() == null) ? 0 : 1) != 0;
+        return GetLockObject() != null;
     }
 
     [DebuggerStepThrough]
@@ -2580,9 +2575,8 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static unsafe int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (TryEnterLock() == flag)
+        if (TryEnterLock())
         {
             // 128 bytes hold 32 four-byte entries (__exit_list_size). The table address is stored
             // encoded, so it must go through DecodePointer before use. Begin equal to end means an
@@ -2599,8 +2593,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (TryEnterLock() == flag)
+        if (TryEnterLock())
         {
             // Same layout for the app-domain list: 32 entries in 128 bytes, stored encoded, and
             // empty while begin equals end.
