@@ -32,7 +32,7 @@ internal static unsafe class Program
         byte* window = stackalloc byte[16];
         *(int*)(window + 4) = 3;
         *(int*)(window + 8) = FrameSize;
-        Module1.BuildWindow((dj*)window);
+        Module1.BuildWindow((Window*)window);
         double* hann = *(double**)(window + 12);
         double* frame = stackalloc double[FrameSize];
         for (int i = 0; i < FrameSize; i++)

@@ -56,7 +56,7 @@ internal unsafe partial class Module1
     /// </summary>
     static Module1()
     {
-        b.LanguageSupport languageSupport;
+        CrtImplementationDetails.LanguageSupport languageSupport;
         ConstructLanguageSupport(&languageSupport);
         try
         {
@@ -68,7 +68,7 @@ internal unsafe partial class Module1
         }
     }
 
-    private static sbyte* StringChars(std.ad* d)
+    private static sbyte* StringChars(std.basic_string* d)
     {
         return (*(uint*)((nint)d + 20) < 16) ? (sbyte*)d : *(sbyte**)d;
     }
@@ -77,7 +77,7 @@ internal unsafe partial class Module1
     /// Tidies a string. When built with a heap buffer, its first newSize chars move inline and the
     /// buffer is freed. The string is then inline: capacity 15, size newSize, terminated.
     /// </summary>
-    internal static void TidyString(std.ad* d, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
+    internal static void TidyString(std.basic_string* d, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
     {
         uint capacity = *(uint*)((nint)d + 20);
         if (_Built && 16 <= capacity)
@@ -98,7 +98,7 @@ internal unsafe partial class Module1
     /// Assigns _Count chars from _Ptr, which may lie in the string itself. A count above the
     /// capacity moves the string to a heap buffer of at least 1.5 times the old capacity.
     /// </summary>
-    internal static std.ad* AssignChars(std.ad* d, sbyte* _Ptr, uint _Count)
+    internal static std.basic_string* AssignChars(std.basic_string* d, sbyte* _Ptr, uint _Count)
     {
         uint capacity = *(uint*)((nint)d + 20);
         if (capacity < _Count)
@@ -213,11 +213,11 @@ internal unsafe partial class Module1
         }
         for (uint i = 0; i < count; i++)
         {
-            CopyString((std.ad*)((nint)ptr + i * 24), (std.ad*)(*(uint*)_Right + i * 24));
+            CopyString((std.basic_string*)((nint)ptr + i * 24), (std.basic_string*)(*(uint*)_Right + i * 24));
         }
     }
 
-    private static void CopyString(std.ad* d, std.ad* _Right)
+    private static void CopyString(std.basic_string* d, std.basic_string* _Right)
     {
         TidyString(d, false, 0);
         AssignChars(d, StringChars(_Right), *(uint*)((nint)_Right + 16));
@@ -229,7 +229,7 @@ internal unsafe partial class Module1
         {
             for (uint item = *(uint*)d; item != *(uint*)((nint)d + 4); item += 24)
             {
-                TidyString((std.ad*)item, true, 0);
+                TidyString((std.basic_string*)item, true, 0);
             }
             Deallocate(*(void**)d, (*(uint*)((nint)d + 8) - *(uint*)d) / 24, 24);
             *(int*)d = 0;
@@ -242,14 +242,14 @@ internal unsafe partial class Module1
     {
         memmove(d, _Right, 24);
         CopyVector((void*)((nint)d + 24), (void*)((nint)_Right + 24), 4, false);
-        CopyString((std.ad*)((nint)d + 36), (std.ad*)((nint)_Right + 36));
+        CopyString((std.basic_string*)((nint)d + 36), (std.basic_string*)((nint)_Right + 36));
     }
 
     internal static void CopyOutputDescriptor(_VampPlugin.Vamp.Plugin.OutputDescriptor* d, _VampPlugin.Vamp.Plugin.OutputDescriptor* _Right)
     {
         for (int offset = 0; offset < 96; offset += 24)
         {
-            CopyString((std.ad*)((nint)d + offset), (std.ad*)((nint)_Right + offset));
+            CopyString((std.basic_string*)((nint)d + offset), (std.basic_string*)((nint)_Right + offset));
         }
         memmove((void*)((nint)d + 96), (void*)((nint)_Right + 96), 8);
         CopyVector((void*)((nint)d + 104), (void*)((nint)_Right + 104), 24, true);
@@ -260,7 +260,7 @@ internal unsafe partial class Module1
     {
         for (int offset = 0; offset < 96; offset += 24)
         {
-            CopyString((std.ad*)((nint)d + offset), (std.ad*)((nint)_Right + offset));
+            CopyString((std.basic_string*)((nint)d + offset), (std.basic_string*)((nint)_Right + offset));
         }
         memmove((void*)((nint)d + 96), (void*)((nint)_Right + 96), 20);
         CopyVector((void*)((nint)d + 116), (void*)((nint)_Right + 116), 24, true);
@@ -271,7 +271,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void DestroyFeature(_VampPlugin.Vamp.Plugin.Feature* d, uint _Flags)
     {
-        TidyString((std.ad*)((nint)d + 36), true, 0);
+        TidyString((std.basic_string*)((nint)d + 36), true, 0);
         TidyFloatVector((std.cq*)((nint)d + 24));
         if ((_Flags & 1) != 0)
         {
@@ -284,7 +284,7 @@ internal unsafe partial class Module1
         TidyStringVector((void*)((nint)d + 104));
         for (int offset = 72; offset >= 0; offset -= 24)
         {
-            TidyString((std.ad*)((nint)d + offset), true, 0);
+            TidyString((std.basic_string*)((nint)d + offset), true, 0);
         }
     }
 
@@ -293,7 +293,7 @@ internal unsafe partial class Module1
         TidyStringVector((void*)((nint)d + 116));
         for (int offset = 72; offset >= 0; offset -= 24)
         {
-            TidyString((std.ad*)((nint)d + offset), true, 0);
+            TidyString((std.basic_string*)((nint)d + offset), true, 0);
         }
     }
 
@@ -458,23 +458,23 @@ internal unsafe partial class Module1
     }
 
     [SecurityCritical]
-    internal static void InitializeModule(b.LanguageSupport* d)
+    internal static void InitializeModule(CrtImplementationDetails.LanguageSupport* d)
     {
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         if (isDefaultDomain)
         {
             InitializeDefaultDomain(d);
         }
-        SetHandleString((fv*)d, "The C++ module failed to load during vtable initialization.\n");
-        initializedVtables = b.Progress.Started;
-        initializedVtables = b.Progress.Finished;
+        SetHandleString((gcroot*)d, "The C++ module failed to load during vtable initialization.\n");
+        initializedVtables = CrtImplementationDetails.Progress.Started;
+        initializedVtables = CrtImplementationDetails.Progress.Finished;
         if (isDefaultDomain)
         {
-            SetHandleString((fv*)d, "The C++ module failed to load during native initialization.\n");
-            initializedNative = b.Progress.Started;
+            SetHandleString((gcroot*)d, "The C++ module failed to load during native initialization.\n");
+            initializedNative = CrtImplementationDetails.Progress.Started;
             if (!__scrt_is_safe_for_managed_code() || __scrt_current_native_startup_state == __scrt_native_startup_state.initializing)
             {
-                ThrowModuleLoadException(GetHandleString((fv*)d));
+                ThrowModuleLoadException(GetHandleString((gcroot*)d));
             }
             if (__scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
             {
@@ -482,17 +482,17 @@ internal unsafe partial class Module1
                 nativeInitializedByModule = true;
             }
             nativeInitialized = true;
-            initializedNative = b.Progress.Finished;
-            SetHandleString((fv*)d, "The C++ module failed to load during process initialization.\n");
-            initializedPerProcess = b.Progress.Started;
+            initializedNative = CrtImplementationDetails.Progress.Finished;
+            SetHandleString((gcroot*)d, "The C++ module failed to load during process initialization.\n");
+            initializedPerProcess = CrtImplementationDetails.Progress.Started;
             _initatexit_m();
             perProcessInitialized = true;
-            initializedPerProcess = b.Progress.Finished;
+            initializedPerProcess = CrtImplementationDetails.Progress.Finished;
         }
-        SetHandleString((fv*)d, "The C++ module failed to load during appdomain initialization.\n");
-        initializedPerAppDomain = b.Progress.Started;
+        SetHandleString((gcroot*)d, "The C++ module failed to load during appdomain initialization.\n");
+        initializedPerAppDomain = CrtImplementationDetails.Progress.Started;
         _initatexit_app_domain();
-        initializedPerAppDomain = b.Progress.Finished;
+        initializedPerAppDomain = CrtImplementationDetails.Progress.Finished;
         initialized = 1;
         moduleLoaded = true;
         InitializeUninitializer(d);

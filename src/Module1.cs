@@ -13,25 +13,25 @@ internal unsafe partial class Module1
     /// hold pointers to them.
     /// </summary>
     [FixedAddressValueType]
-    internal static b.Progress initializedVtables;
+    internal static CrtImplementationDetails.Progress initializedVtables;
 
     [FixedAddressValueType]
     internal static int uninitialized;
 
     [FixedAddressValueType]
-    internal static b.Progress initializedNative;
+    internal static CrtImplementationDetails.Progress initializedNative;
 
     [FixedAddressValueType]
     internal static int initialized;
 
     [FixedAddressValueType]
-    internal static b.Progress initializedPerProcess;
+    internal static CrtImplementationDetails.Progress initializedPerProcess;
 
     [FixedAddressValueType]
     internal static bool isDefaultDomain;
 
     [FixedAddressValueType]
-    internal static b.Progress initializedPerAppDomain;
+    internal static CrtImplementationDetails.Progress initializedPerAppDomain;
 
     [FixedAddressValueType]
     internal static void* __onexitend_app_domain;
@@ -497,11 +497,11 @@ internal unsafe partial class Module1
         delete(_Ptr);
     }
 
-    internal static void DestroyContainerProxy(std.am* d)
+    internal static void DestroyContainerProxy(std._Container_proxy* d)
     {
     }
 
-    internal static void DestroyStringBuffer(std.an._Bxty* d)
+    internal static void DestroyStringBuffer(std._String_val._Bxty* d)
     {
     }
 
@@ -762,7 +762,7 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static void MoveString(std.ad* d, std.ad* _Right)
+    internal static void MoveString(std.basic_string* d, std.basic_string* _Right)
     {
         // A capacity at offset 20 below 16 means the characters sit inline in the first 16 bytes,
         // so size + 1 bytes (text plus terminator) are copied. Otherwise only the heap pointer is
@@ -1071,7 +1071,7 @@ internal unsafe partial class Module1
     /// The length stops at the first zero byte, which is not counted. An empty string passes a
     /// count of 0. _Ptr must not be null.
     /// </summary>
-    internal static std.ad* AssignCString(std.ad* d, sbyte* _Ptr)
+    internal static std.basic_string* AssignCString(std.basic_string* d, sbyte* _Ptr)
     {
         uint count;
         if (*_Ptr == 0)
@@ -1403,7 +1403,7 @@ internal unsafe partial class Module1
         return d;
     }
 
-    internal static std.cn* ComplexSubtract(std.cn* d, std.cn* _Right)
+    internal static std.complex* ComplexSubtract(std.complex* d, std.complex* _Right)
     {
         *(double*)d = *(double*)d - *(double*)_Right;
         *(double*)((nint)d + 8) = *(double*)((nint)d + 8) - *(double*)((nint)_Right + 8);
@@ -1414,7 +1414,7 @@ internal unsafe partial class Module1
     /// (a + bi)(c + di) = (ac − bd) + (bc + ad)i, computed from copies so the order of the two
     /// writes does not matter. Example: (1 + 2i)(3 + 4i) = −5 + 10i.
     /// </summary>
-    internal static void ComplexMultiply(std.cr* d, std.cn* _Right)
+    internal static void ComplexMultiply(std._Complex_base* d, std.complex* _Right)
     {
         double num = *(double*)d;
         double num2 = *(double*)((nint)d + 8);
@@ -1430,7 +1430,7 @@ internal unsafe partial class Module1
     /// 4, into a new array stored at offset 12. Every sample starts at 1.0, so a type outside 0 to
     /// 6 yields a flat window.
     /// </summary>
-    internal static void BuildWindow(dj* d)
+    internal static void BuildWindow(Window* d)
     {
         uint i = (uint)(*(int*)((nint)d + 8));
         uint num;
@@ -2197,7 +2197,7 @@ internal unsafe partial class Module1
         return e;
     }
 
-    internal static void FreeCharBuffer(msclr.interop.details.fu* d)
+    internal static void FreeCharBuffer(msclr.interop.details.char_buffer* d)
     {
         DeleteArray(*(void**)d);
     }
@@ -2222,22 +2222,22 @@ internal unsafe partial class Module1
 
     internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
     {
-        throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+        throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage)
     {
-        throw new b.ModuleLoadException(errorMessage);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
     {
-        throw new b.ModuleLoadException(errorMessage, innerException);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
     }
 
     internal static void RegisterModuleUninitializer(EventHandler handler)
     {
-        b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+        CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
     }
 
     [SecuritySafeCritical]
@@ -2294,37 +2294,37 @@ internal unsafe partial class Module1
 
     internal static void ResetPerAppDomainProgress()
     {
-        initializedPerAppDomain = b.Progress.NotStarted;
+        initializedPerAppDomain = CrtImplementationDetails.Progress.NotStarted;
     }
 
     internal static void ResetPerProcessProgress()
     {
-        initializedPerProcess = b.Progress.NotStarted;
+        initializedPerProcess = CrtImplementationDetails.Progress.NotStarted;
     }
 
     internal static void ResetVtablesProgress()
     {
-        initializedVtables = b.Progress.NotStarted;
+        initializedVtables = CrtImplementationDetails.Progress.NotStarted;
     }
 
     internal static void ResetNativeProgress()
     {
-        initializedNative = b.Progress.NotStarted;
+        initializedNative = CrtImplementationDetails.Progress.NotStarted;
     }
 
     [SecuritySafeCritical]
-    internal static void InitializeDefaultDomain(b.LanguageSupport* d)
+    internal static void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* d)
     {
         // Set before the step it describes, so a failure in that step is reported with this text.
-        SetHandleString((fv*)d, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetHandleString((gcroot*)d, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         EnterDefaultDomain();
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void InitializeUninitializer(b.LanguageSupport* d)
+    internal static void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* d)
     {
-        SetHandleString((fv*)d, "The C++ module failed to load during registration for the unload events.\n");
+        SetHandleString((gcroot*)d, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(new EventHandler(DomainUnload));
     }
 
@@ -2377,7 +2377,7 @@ internal unsafe partial class Module1
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void Cleanup(b.LanguageSupport* d, Exception innerException)
+    internal static void Cleanup(CrtImplementationDetails.LanguageSupport* d, Exception innerException)
     {
         // Runs after a failed load. Any exception here is rethrown together with the original
         // failure, so neither is lost.
@@ -2401,28 +2401,28 @@ internal unsafe partial class Module1
     }
 
     [SecurityCritical]
-    internal static b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* d)
+    internal static CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* d)
     {
-        AllocHandle((fv*)d);
+        AllocHandle((gcroot*)d);
         return d;
     }
 
     [SecurityCritical]
-    internal static void DestroyLanguageSupport(b.LanguageSupport* d)
+    internal static void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* d)
     {
-        FreeHandle((fv*)d);
+        FreeHandle((gcroot*)d);
     }
 
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void InitializeLanguageSupport(b.LanguageSupport* d)
+    internal static void InitializeLanguageSupport(CrtImplementationDetails.LanguageSupport* d)
     {
         bool flag = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetHandleString((fv*)d, "The C++ module failed to load.\n");
+            SetHandleString((gcroot*)d, "The C++ module failed to load.\n");
             // The increment sits in the finally of an empty try inside a constrained region, so a
             // thread abort cannot land between the increment and setting flag. Cleanup then
             // decrements only when the increment really happened.
@@ -2445,7 +2445,7 @@ internal unsafe partial class Module1
             }
             // The message is the handle string, which each stage sets before it runs, so the
             // exception names the stage that failed.
-            ThrowModuleLoadException(GetHandleString((fv*)d), ex);
+            ThrowModuleLoadException(GetHandleString((gcroot*)d), ex);
         }
         catch
         {
@@ -2455,12 +2455,12 @@ internal unsafe partial class Module1
             {
                 Cleanup(d, null);
             }
-            ThrowModuleLoadException(GetHandleString((fv*)d), null);
+            ThrowModuleLoadException(GetHandleString((gcroot*)d), null);
         }
     }
 
     [SecuritySafeCritical]
-    internal static string GetHandleString(fv* d)
+    internal static string GetHandleString(gcroot* d)
     {
         // The first 4 bytes of d hold a GCHandle as an int, which ties this layout to a 32-bit
         // process. The handle keeps the string alive.
@@ -2471,7 +2471,7 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static fv* SetHandleString(fv* d, string t)
+    internal static gcroot* SetHandleString(gcroot* d, string t)
     {
         IntPtr value = new IntPtr(*(int*)d);
         GCHandle gchandle = (GCHandle)value;
@@ -2481,7 +2481,7 @@ internal unsafe partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void FreeHandle(fv* d)
+    internal static void FreeHandle(gcroot* d)
     {
         IntPtr value = new IntPtr(*(int*)d);
         GCHandle gchandle = (GCHandle)value;
@@ -2491,7 +2491,7 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal static fv* AllocHandle(fv* d)
+    internal static gcroot* AllocHandle(gcroot* d)
     {
         // Allocates a normal handle with no target yet, which SetHandleString fills in later.
         // FreeHandle must run exactly once, and it zeroes the slot.
@@ -2607,7 +2607,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static ModuleHandle GetThisModuleHandle()
     {
-        return typeof(b.ThisModule).Module.ModuleHandle;
+        return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
     }
 
     [DebuggerStepThrough]

@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 namespace std
 {
     [StructLayout(LayoutKind.Sequential, Size = 1)] [NativeCppClass] internal struct ac { }
-    [StructLayout(LayoutKind.Sequential, Size = 24)] [NativeCppClass] internal struct ad { }
+    [StructLayout(LayoutKind.Sequential, Size = 24)] [NativeCppClass] internal struct basic_string { }
     [StructLayout(LayoutKind.Sequential, Size = 12)] [NativeCppClass] internal struct af { }
     [StructLayout(LayoutKind.Sequential, Size = 12)] [NativeCppClass] internal struct ag { }
     [StructLayout(LayoutKind.Sequential, Size = 12)] [NativeCppClass] internal struct ah { }
@@ -15,18 +15,18 @@ namespace std
     [StructLayout(LayoutKind.Sequential, Size = 4)] [NativeCppClass] internal struct aj { }
     [StructLayout(LayoutKind.Sequential, Size = 60)] [NativeCppClass] internal struct ak { }
     [StructLayout(LayoutKind.Sequential, Size = 8)] [NativeCppClass] internal struct al { }
-    [StructLayout(LayoutKind.Sequential, Size = 8)] [NativeCppClass] internal struct am { }
-    [StructLayout(LayoutKind.Sequential, Size = 24)] [NativeCppClass] internal struct an
+    [StructLayout(LayoutKind.Sequential, Size = 8)] [NativeCppClass] internal struct _Container_proxy { }
+    [StructLayout(LayoutKind.Sequential, Size = 24)] [NativeCppClass] internal struct _String_val
     {
         [StructLayout(LayoutKind.Explicit, Size = 16)] [NativeCppClass] internal struct _Bxty { }
     }
     [StructLayout(LayoutKind.Sequential, Size = 4)] [NativeCppClass] internal struct ci { }
     [StructLayout(LayoutKind.Sequential, Size = 4)] [NativeCppClass] internal struct cj { }
-    [StructLayout(LayoutKind.Sequential, Size = 16)] [NativeCppClass] internal struct cn { }
+    [StructLayout(LayoutKind.Sequential, Size = 16)] [NativeCppClass] internal struct complex { }
     [StructLayout(LayoutKind.Sequential, Size = 12)] [NativeCppClass] internal struct co { }
     [StructLayout(LayoutKind.Sequential, Size = 8)] [NativeCppClass] internal struct cp { }
     [StructLayout(LayoutKind.Sequential, Size = 12)] [NativeCppClass] internal struct cq { }
-    [StructLayout(LayoutKind.Sequential, Size = 16)] [NativeCppClass] internal struct cr { }
+    [StructLayout(LayoutKind.Sequential, Size = 16)] [NativeCppClass] internal struct _Complex_base { }
     [StructLayout(LayoutKind.Sequential, Size = 12)] [NativeCppClass] internal struct cs { }
     [StructLayout(LayoutKind.Sequential, Size = 12)] [NativeCppClass] internal struct ct { }
     [StructLayout(LayoutKind.Sequential, Size = 4)] [NativeCppClass] internal struct cw { }
@@ -69,13 +69,13 @@ namespace _VampPlugin.Vamp
 
 namespace msclr.interop.details
 {
-    [StructLayout(LayoutKind.Sequential, Size = 4)] [NativeCppClass] internal struct fu { }
+    [StructLayout(LayoutKind.Sequential, Size = 4)] [NativeCppClass] internal struct char_buffer { }
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 16)] [NativeCppClass] internal struct BarBeatTracker { }
 /// <summary>DownBeat* 0, detection-function output (vector of double) 4, origin RealTime 16.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 24)] [NativeCppClass] internal struct BarBeatTrackerData { }
-[StructLayout(LayoutKind.Sequential, Size = 16)] [NativeCppClass] internal struct dj { }
+[StructLayout(LayoutKind.Sequential, Size = 16)] [NativeCppClass] internal struct Window { }
 [StructLayout(LayoutKind.Sequential, Size = 20)] [NativeCppClass] internal struct PhaseVocoder { }
 [StructLayout(LayoutKind.Sequential, Size = 248)] [NativeCppClass] internal struct Decimator { }
 [StructLayout(LayoutKind.Sequential, Size = 72)] [NativeCppClass] internal struct DownBeat { }
@@ -83,14 +83,14 @@ namespace msclr.interop.details
 [StructLayout(LayoutKind.Sequential, Size = 8)] [NativeCppClass] internal struct FFTReal { }
 [StructLayout(LayoutKind.Sequential, Size = 8)] [NativeCppClass] internal struct FFT { }
 [StructLayout(LayoutKind.Sequential, Size = 16)] [NativeCppClass] internal struct _GUID { }
-[StructLayout(LayoutKind.Sequential, Size = 4)] [NativeCppClass] internal struct fv { }
+[StructLayout(LayoutKind.Sequential, Size = 4)] [NativeCppClass] internal struct gcroot { }
 [StructLayout(LayoutKind.Sequential, Size = 1)] [NativeCppClass] internal struct _s__ThrowInfo { }
 [StructLayout(LayoutKind.Sequential, Size = 8)] [NativeCppClass] internal struct __std_exception_data { }
 [StructLayout(LayoutKind.Sequential, Size = 8)] [NativeCppClass] internal struct _EXCEPTION_POINTERS { }
 internal enum __scrt_native_startup_state { uninitialized, initializing, initialized }
 
 // The C++/CLI implementation details that the module start-up uses.
-namespace b
+namespace CrtImplementationDetails
 {
     internal enum Progress { NotStarted, Started, Finished }
 

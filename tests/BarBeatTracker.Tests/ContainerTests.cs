@@ -3,13 +3,13 @@ using System;
 
 public unsafe class ContainerTests
 {
-    // A std.ad at s holding v; fresh first makes s an empty string.
+    // A std.basic_string at s holding v; fresh first makes s an empty string.
     static byte* S(byte* s, string v, bool fresh = true)
     {
         sbyte* p = stackalloc sbyte[v.Length + 1];
         for (int i = 0; i < v.Length; i++) p[i] = (sbyte)v[i];
-        if (fresh) Module1.TidyString((std.ad*)s, false, 0);
-        Module1.AssignCString((std.ad*)s, p);
+        if (fresh) Module1.TidyString((std.basic_string*)s, false, 0);
+        Module1.AssignCString((std.basic_string*)s, p);
         return s;
     }
 
@@ -20,7 +20,7 @@ public unsafe class ContainerTests
     // A descriptor: empty strings but the name, one value name in the vector at vec.
     static void Desc(byte* d, int vec, string name)
     {
-        for (int i = 0; i < 96; i += 24) Module1.TidyString((std.ad*)(d + i), false, 0);
+        for (int i = 0; i < 96; i += 24) Module1.TidyString((std.basic_string*)(d + i), false, 0);
         S(d + 24, name);
         byte* v = (byte*)Module1.Allocate(1, 24, true);
         S(v, name + " and its value name");
@@ -102,12 +102,12 @@ public unsafe class ContainerTests
         byte* e = stackalloc byte[size], v = stackalloc byte[12];
         if (size == 60)
         {
-            Module1.TidyString((std.ad*)(e + 36), false, 0);
+            Module1.TidyString((std.basic_string*)(e + 36), false, 0);
             e[0] = 1; *(int*)(e + 4) = 123456;
         }
         else
         {
-            for (int i = 0; i < 96; i += 24) Module1.TidyString((std.ad*)(e + i), false, 0);
+            for (int i = 0; i < 96; i += 24) Module1.TidyString((std.basic_string*)(e + i), false, 0);
             S(e, "own element", false);
         }
         Push(size, v, e);
@@ -128,10 +128,10 @@ public unsafe class ContainerTests
     [Fact]
     public void Strings()
     {
-        byte* s = stackalloc byte[24], t = stackalloc byte[24], fu = stackalloc byte[4];
+        byte* s = stackalloc byte[24], t = stackalloc byte[24], charBuffer = stackalloc byte[4];
         S(s, "hello world");
         Assert.Equal("hello world", R(s));
-        Module1.AssignCString((std.ad*)s, C(s) + 6);
+        Module1.AssignCString((std.basic_string*)s, C(s) + 6);
         Assert.Equal("world", R(s));
         string big = "a string that no longer fits inline";
         S(s, big, false);
@@ -144,11 +144,11 @@ public unsafe class ContainerTests
         C(t)[3] = (sbyte)'T';
         Assert.Equal(1, Module1.CompareChars(C(s), k, C(t), k));
         Assert.Equal(-1, Module1.CompareChars(C(t), k, C(s), k));
-        Module1.TidyString((std.ad*)s, true, 0);
-        Module1.TidyString((std.ad*)t, true, 0);
+        Module1.TidyString((std.basic_string*)s, true, 0);
+        Module1.TidyString((std.basic_string*)t, true, 0);
         void* buf = Module1.NewArray(48);
-        *(void**)fu = buf;
-        Module1.FreeCharBuffer((msclr.interop.details.fu*)fu);
+        *(void**)charBuffer = buf;
+        Module1.FreeCharBuffer((msclr.interop.details.char_buffer*)charBuffer);
         Assert.True(Back((byte*)buf, 48));
     }
 
@@ -158,13 +158,13 @@ public unsafe class ContainerTests
         byte* a = stackalloc byte[24], b = stackalloc byte[24];
         S(a, text);
         sbyte* chars = C(a);
-        Module1.MoveString((std.ad*)b, (std.ad*)a);
+        Module1.MoveString((std.basic_string*)b, (std.basic_string*)a);
         Assert.Equal(text, R(b));
         Assert.True(C(b) == (text.Length < 16 ? (sbyte*)b : chars));
         Assert.Equal(0, *(int*)(a + 16));
         Assert.Equal(15, *(int*)(a + 20));
         Assert.Equal(0, a[0]);
-        Module1.TidyString((std.ad*)b, true, 0);
+        Module1.TidyString((std.basic_string*)b, true, 0);
     }
 
     [Theory, InlineData("ab", "abc"), InlineData("abc", "ab"), InlineData("\u00e9", "z"), InlineData("a\u007f", "a\u0080")]
@@ -184,7 +184,7 @@ public unsafe class ContainerTests
         n[12] = n[13] = 0;
         *(int*)(n + 16) = key;
         *(int*)(n + 20) = *(int*)(n + 24) = *(int*)(n + 28) = 0;
-        Module1.TidyString((std.ad*)(f + 36), false, 0);
+        Module1.TidyString((std.basic_string*)(f + 36), false, 0);
         Push(60, n + 20, f);
         return n;
     }

@@ -146,7 +146,7 @@ public unsafe class DspTests
         byte* w = stackalloc byte[16];
         *(int*)(w + 4) = type;
         *(int*)(w + 8) = N;
-        Module1.BuildWindow((dj*)w);
+        Module1.BuildWindow((Window*)w);
         double* p = *(double**)(w + 12);
         for (int n = 0; n < N; n++)
         {
@@ -173,7 +173,7 @@ public unsafe class DspTests
         byte* w = stackalloc byte[16];
         *(int*)(w + 4) = 5;
         *(int*)(w + 8) = 65536;
-        Module1.BuildWindow((dj*)w);
+        Module1.BuildWindow((Window*)w);
         double* p = *(double**)(w + 12);
         Assert.True(Math.Abs(p[0] - Math.Exp(-1)) < 1e-12 && p[32768] == 1.0);
         Module1.DeleteArray(p);
@@ -388,11 +388,11 @@ public unsafe class DspTests
         Assert.True(Module1.LessThan(-1, 0));
         Assert.False(Module1.LessThan(2, 2));
         double* z = stackalloc double[] { 1.5, 2, 0.5, -3 };
-        Module1.ComplexSubtract((std.cn*)z, (std.cn*)(z + 2));
+        Module1.ComplexSubtract((std.complex*)z, (std.complex*)(z + 2));
         Assert.True(z[0] == 1.5 - 0.5 && z[1] == 2 + 3);
-        Module1.ComplexMultiply((std.cr*)z, (std.cn*)(z + 2));
+        Module1.ComplexMultiply((std._Complex_base*)z, (std.complex*)(z + 2));
         Assert.True(z[0] == 1 * 0.5 - 5 * -3.0 && z[1] == 5 * 0.5 + 1 * -3.0);
-        Module1.ComplexMultiply((std.cr*)z, (std.cn*)z);
+        Module1.ComplexMultiply((std._Complex_base*)z, (std.complex*)z);
         Assert.True(z[0] == 15.5 * 15.5 - -0.5 * -0.5 && z[1] == 2 * 15.5 * -0.5);
     }
 

@@ -26,7 +26,7 @@ public unsafe class ModuleTests
 
     private static void Load()
     {
-        b.LanguageSupport support;
+        CrtImplementationDetails.LanguageSupport support;
         Module1.ConstructLanguageSupport(&support);
         try
         {
@@ -44,9 +44,9 @@ public unsafe class ModuleTests
         Assert.Equal(4, IntPtr.Size);
         Assert.True(Module1.GetInitializedFlag());
         Assert.Equal(1, Module1.initialized);
-        Assert.Equal(b.Progress.Finished, Module1.initializedNative);
-        Assert.Equal(b.Progress.Finished, Module1.initializedPerProcess);
-        Assert.Equal(b.Progress.Finished, Module1.initializedPerAppDomain);
+        Assert.Equal(CrtImplementationDetails.Progress.Finished, Module1.initializedNative);
+        Assert.Equal(CrtImplementationDetails.Progress.Finished, Module1.initializedPerProcess);
+        Assert.Equal(CrtImplementationDetails.Progress.Finished, Module1.initializedPerAppDomain);
         Assert.Equal(__scrt_native_startup_state.initialized, Module1.__scrt_current_native_startup_state);
         Assert.True(Module1.perProcessInitialized && Module1.nativeInitialized && Module1.nativeInitializedByModule);
         Assert.False(Module1.IsNativeInitializationNeeded());
@@ -91,7 +91,7 @@ public unsafe class ModuleTests
         Module1.ResetNativeProgress();
         Module1.ResetPerProcessProgress();
         Module1.ResetPerAppDomainProgress();
-        Assert.Equal(b.Progress.NotStarted, Module1.initializedNative);
+        Assert.Equal(CrtImplementationDetails.Progress.NotStarted, Module1.initializedNative);
         Load();
     }
 
@@ -104,15 +104,15 @@ public unsafe class ModuleTests
         Module1.__scrt_native_dllmain_reason = 1;
         try
         {
-            var error = Assert.Throws<b.ModuleLoadException>(() => Load());
+            var error = Assert.Throws<CrtImplementationDetails.ModuleLoadException>(() => Load());
             Assert.Equal("The C++ module failed to load during native initialization.\n", error.Message);
-            Assert.IsType<b.ModuleLoadException>(error.InnerException);
+            Assert.IsType<CrtImplementationDetails.ModuleLoadException>(error.InnerException);
         }
         finally
         {
             Module1.__scrt_native_dllmain_reason = uint.MaxValue;
-            Assert.Equal(b.Progress.Started, Module1.initializedNative);
-            Module1.initializedNative = b.Progress.Finished;
+            Assert.Equal(CrtImplementationDetails.Progress.Started, Module1.initializedNative);
+            Module1.initializedNative = CrtImplementationDetails.Progress.Finished;
             if (Module1.__exit_list_size_app_domain == 0)
             {
                 Module1._initatexit_app_domain();
@@ -167,9 +167,9 @@ public unsafe class ModuleTests
 
         var inner = new InvalidOperationException("inner");
         var nested = new ArgumentException("nested");
-        Assert.Equal("load", Assert.Throws<b.ModuleLoadException>(() => Module1.ThrowModuleLoadException("load")).Message);
-        Assert.Same(inner, Assert.Throws<b.ModuleLoadException>(() => Module1.ThrowModuleLoadException("load", inner)).InnerException);
-        var both = Assert.Throws<b.ModuleLoadExceptionHandlerException>(() => Module1.ThrowNestedModuleLoadException(inner, nested));
+        Assert.Equal("load", Assert.Throws<CrtImplementationDetails.ModuleLoadException>(() => Module1.ThrowModuleLoadException("load")).Message);
+        Assert.Same(inner, Assert.Throws<CrtImplementationDetails.ModuleLoadException>(() => Module1.ThrowModuleLoadException("load", inner)).InnerException);
+        var both = Assert.Throws<CrtImplementationDetails.ModuleLoadExceptionHandlerException>(() => Module1.ThrowNestedModuleLoadException(inner, nested));
         Assert.Same(inner, both.InnerException);
         Assert.Same(nested, both.NestedException);
     }
