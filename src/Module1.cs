@@ -923,7 +923,7 @@ internal unsafe partial class Module1
         {
             if (!constructed)
             {
-                delete((void*)dest, (void*)dest);
+                delete(dest, dest);
             }
         }
         *(int*)((nint)d + 4) = *(int*)((nint)d + 4) + 60;
@@ -977,7 +977,7 @@ internal unsafe partial class Module1
         {
             if (!constructed)
             {
-                delete((void*)dest, (void*)dest);
+                delete(dest, dest);
             }
         }
         *(int*)((nint)d + 4) = *(int*)((nint)d + 4) + 148;
@@ -1040,7 +1040,7 @@ internal unsafe partial class Module1
         {
             if (!constructed)
             {
-                delete((void*)dest, (void*)dest);
+                delete(dest, dest);
             }
         }
         *(int*)((nint)d + 4) = *(int*)((nint)d + 4) + 128;
@@ -1305,7 +1305,7 @@ internal unsafe partial class Module1
     internal static std.dh* WrapPointer(std.dh* d, int* e)
     {
         *(int**)d = e;
-        return (std.dh*)d;
+        return d;
     }
 
     internal static void TidyFeatureList(std.ct* d)
@@ -2581,7 +2581,7 @@ internal unsafe partial class Module1
             // 128 bytes hold 32 four-byte entries (__exit_list_size). The table address is stored
             // encoded, so it must go through DecodePointer before use. Begin equal to end means an
             // empty list.
-            __onexitbegin_m = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(new IntPtr(128)).ToPointer());
+            __onexitbegin_m = EncodePointer(Marshal.AllocHGlobal(new IntPtr(128)).ToPointer());
             __onexitend_m = __onexitbegin_m;
             __exit_list_size = 32U;
             result = 1;
@@ -2597,7 +2597,7 @@ internal unsafe partial class Module1
         {
             // Same layout for the app-domain list: 32 entries in 128 bytes, stored encoded, and
             // empty while begin equals end.
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(new IntPtr(128)).ToPointer());
+            __onexitbegin_app_domain = EncodePointer(Marshal.AllocHGlobal(new IntPtr(128)).ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32U;
         }
