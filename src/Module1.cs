@@ -610,9 +610,9 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void DestroyStrstreamBase(std.strstream* d)
     {
-        std.strstream* d2 = (std.strstream*)((nint)d + 112);
-        DestroyStrstream(d2);
-        DestroyIosBase((std.al*)d2);
+        std.strstream* iosBase = (std.strstream*)((nint)d + 112);
+        DestroyStrstream(iosBase);
+        DestroyIosBase((std.al*)iosBase);
     }
 
     /// <summary>
@@ -735,14 +735,14 @@ internal unsafe partial class Module1
         return d;
     }
 
-    internal static _VampPlugin.Vamp.RealTime* RealTimeDivide(_VampPlugin.Vamp.RealTime* d, _VampPlugin.Vamp.RealTime* r, int d2)
+    internal static _VampPlugin.Vamp.RealTime* RealTimeDivide(_VampPlugin.Vamp.RealTime* d, _VampPlugin.Vamp.RealTime* r, int divisor)
     {
         int num = *(int*)d;
         // Dividing the seconds and carrying the remainder into nanoseconds keeps precision.
         // The nanoseconds round to the nearest (+0.5, then floor). Example: 7 s / 2 gives 3 s and
-        // (1e9 + 0) / 2 → 500000000 ns, i.e. 3.5 s, and −7 s / 2 gives −3.5 s. d2 must not be
+        // (1e9 + 0) / 2 → 500000000 ns, i.e. 3.5 s, and −7 s / 2 gives −3.5 s. divisor must not be
         // zero, since the integer division throws.
-        RealTimeConstruct(r, num / d2, (int)Math.Floor((num % d2 * 1000000000.0 + *(int*)((nint)d + 4)) / d2 + 0.5));
+        RealTimeConstruct(r, num / divisor, (int)Math.Floor((num % divisor * 1000000000.0 + *(int*)((nint)d + 4)) / divisor + 0.5));
         return r;
     }
 
@@ -795,7 +795,7 @@ internal unsafe partial class Module1
         return _Ostr;
     }
 
-    internal static void delete(void* A_0, void* A_1)
+    internal static void delete(void* _Ptr, void* _Place)
     {
     }
 
